@@ -101,7 +101,7 @@ namespace StandIn
                 Input.KeysDown = nextKeys;
                 nextKeys = new HashSet<KeyCode>();
                 Controller.UpdateBoltEntity();
-                foreach (MonoBehaviour behaviour in GameObject.All.ToList().SelectMany(g => g.components.OfType<MonoBehaviour>()).ToList())
+                foreach (MonoBehaviour behaviour in GameObject.All.SelectMany(g => g.components.OfType<MonoBehaviour>()).ToList())
                 {
                     if (!behaviour.destroyed)
                     {
