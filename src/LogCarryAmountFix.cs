@@ -316,6 +316,8 @@ namespace LogCapacity
         private Single timerGiveLog;
         private static Boolean infinitewood;
         private static Int32 helditem;
+        // The item the stash holds, so that it comes back as the same item.
+        private static Int32 stashitem;
         private Boolean loggedMissingController;
         internal static GameObject panel;
         internal static TextMeshProUGUI LogText;
@@ -374,15 +376,18 @@ namespace LogCapacity
             }
 
             // The surplus over the hand limit moves to the stash. With logsInHand 4 and heldCount
-            // 6, the stash gains 2 and the hands keep 4.
-            if (heldCount > logsInHand)
+            // 6, the stash gains 2 and the hands keep 4. A surplus of another item than the stash
+            // holds stays in hand.
+            if (heldCount > logsInHand && (bufferw == 0 || helditem == stashitem))
             {
                 LogCapacity.DLogInfo("stash " + (heldCount - logsInHand), false);
+                stashitem = helditem;
                 bufferw += heldCount - logsInHand;
                 controller._heldCount = logsInHand;
                 heldCount = logsInHand;
             }
-            else if (!LogCapacity.LegacyLogHack.Value && heldCount >= 1 && heldCount < logsInHand && bufferw > 0)
+            else if (!LogCapacity.LegacyLogHack.Value && heldCount >= 1 && heldCount < logsInHand && bufferw > 0 &&
+                     controller._heldItemId == stashitem)
             {
                 // Refill only tops up the same item already in hand. Holding 1 with logsInHand 4
                 // and a stash of 2 moves both, leaving 3 held and an empty stash.
@@ -469,11 +474,13 @@ namespace LogCapacity
 
         private void StoreLog(HeldOnlyItemController controller, Int32 heldCount)
         {
-            if (!isLogsStored)
+            // Another item than the stash holds is not stored.
+            if (!isLogsStored && (bufferw == 0 || helditem == stashitem))
             {
                 isLogsStored = true;
                 LogCapacity.DLogInfo("In heldCount = " + heldCount, false);
                 bufferw += heldCount;
+                stashitem = helditem;
                 // All held items are counted into the stash first, then the count is set to 1 so
                 // that RemoveItem takes the last one out of the hands. Holding 3 adds 3 to the
                 // stash and leaves the hands empty.
@@ -492,7 +499,7 @@ namespace LogCapacity
 
         private void GiveLog()
         {
-            if (LocalPlayer.Inventory.TryEquip(helditem, false, false, false))
+            if (LocalPlayer.Inventory.TryEquip(stashitem, false, false, false))
             {
                 // The stash drops only on a successful equip. After a failed equip, Update
                 // schedules another try while the hands stay empty and the stash is non-zero.

@@ -61,6 +61,21 @@ namespace LogCapacity.Tests
             World.Frames(1);
             Assert.Equal(2, Held);
             Assert.Equal(0, CustomComponent.bufferw);
+
+            // Another item lifted before the re-equip is not topped up from the stash, which
+            // comes back as its own item.
+            Host.Start(() => LogCapacity.LogsInHand.Value = 2);
+            Host.Lift(78, 4);
+            World.Frames(1);
+            World.Drop();
+            World.Drop();
+            Host.Lift(577, 1);
+            World.Frames(1);
+            Assert.Equal(1, Held);
+            World.Drop();
+            World.Frames(3);
+            Assert.Equal(78, World.Controller._heldItemId);
+            Assert.Equal(2, Held);
         }
 
         [Fact]
