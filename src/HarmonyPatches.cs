@@ -55,7 +55,7 @@ namespace LogCapacity
 
             // The limit counts the stash plus the hands. With MaxLogCapacity 4, a stash of 2 and 2
             // held gives a total of 4, so the lift is refused and the original method is skipped.
-            Int32 total = CustomComponent.bufferw + oldCount;
+            Int32 total = CustomComponent.stashCount + oldCount;
             if (LogCapacity.ToggleMaxLogCapacity.Value && total >= LogCapacity.MaxLogCapacity.Value)
             {
                 __result = false;

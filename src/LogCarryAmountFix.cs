@@ -308,7 +308,7 @@ namespace LogCapacity
         /// The stash count is static and shared with LiftPatch, which adds it to the held count
         /// when checking the limit.
         /// </summary>
-        internal static Int32 bufferw;
+        internal static Int32 stashCount;
         private Boolean isLogsStored;
         private static Int32 lastHeldCount;
         private Boolean shouldGiveLog;
@@ -378,22 +378,22 @@ namespace LogCapacity
             // The surplus over the hand limit moves to the stash. With logsInHand 4 and heldCount
             // 6, the stash gains 2 and the hands keep 4. A surplus of another item than the stash
             // holds stays in hand.
-            if (heldCount > logsInHand && (bufferw == 0 || helditem == stashitem))
+            if (heldCount > logsInHand && (stashCount == 0 || helditem == stashitem))
             {
                 LogCapacity.DLogInfo("stash " + (heldCount - logsInHand), false);
                 stashitem = helditem;
-                bufferw += heldCount - logsInHand;
+                stashCount += heldCount - logsInHand;
                 controller._heldCount = logsInHand;
                 heldCount = logsInHand;
             }
-            else if (!LogCapacity.LegacyLogHack.Value && heldCount >= 1 && heldCount < logsInHand && bufferw > 0 &&
+            else if (!LogCapacity.LegacyLogHack.Value && heldCount >= 1 && heldCount < logsInHand && stashCount > 0 &&
                      controller._heldItemId == stashitem)
             {
                 // Refill only tops up the same item already in hand. Holding 1 with logsInHand 4
                 // and a stash of 2 moves both, leaving 3 held and an empty stash.
-                Int32 refill = Math.Min(logsInHand - heldCount, bufferw);
+                Int32 refill = Math.Min(logsInHand - heldCount, stashCount);
                 LogCapacity.DLogInfo("unstash " + refill, false);
-                bufferw -= refill;
+                stashCount -= refill;
                 heldCount += refill;
                 controller._heldCount = heldCount;
             }
@@ -418,12 +418,12 @@ namespace LogCapacity
                 }
                 LogCapacity.SetLogVisibility(false);
             }
-            else if (LogCapacity.LegacyLogHack.Value && !infinitewood && bufferw > 0 && !controller.HasItem && !InWater())
+            else if (LogCapacity.LegacyLogHack.Value && !infinitewood && stashCount > 0 && !controller.HasItem && !InWater())
             {
                 infinitewood = true;
-                bufferw--;
+                stashCount--;
             }
-            else if (!LogCapacity.LegacyLogHack.Value && bufferw > 0 && heldCount < 1 && !InWater())
+            else if (!LogCapacity.LegacyLogHack.Value && stashCount > 0 && heldCount < 1 && !InWater())
             {
                 LogCapacity.DLogInfo("default", true);
                 shouldGiveLog = true;
@@ -456,7 +456,7 @@ namespace LogCapacity
             }
 
             // The counter shows stash plus hands and is hidden when both are zero.
-            Int32 logCount = bufferw + heldCount;
+            Int32 logCount = stashCount + heldCount;
             if (logCount >= 1)
             {
                 if (LogCapacity.ToggleUI.Value && LogText != null && panel != null)
@@ -475,11 +475,11 @@ namespace LogCapacity
         private void StoreLog(HeldOnlyItemController controller, Int32 heldCount)
         {
             // Another item than the stash holds is not stored.
-            if (!isLogsStored && (bufferw == 0 || helditem == stashitem))
+            if (!isLogsStored && (stashCount == 0 || helditem == stashitem))
             {
                 isLogsStored = true;
                 LogCapacity.DLogInfo("In heldCount = " + heldCount, false);
-                bufferw += heldCount;
+                stashCount += heldCount;
                 stashitem = helditem;
                 // All held items are counted into the stash first, then the count is set to 1 so
                 // that RemoveItem takes the last one out of the hands. Holding 3 adds 3 to the
@@ -503,7 +503,7 @@ namespace LogCapacity
             {
                 // The stash drops only on a successful equip. After a failed equip, Update
                 // schedules another try while the hands stay empty and the stash is non-zero.
-                bufferw--;
+                stashCount--;
             }
         }
 

@@ -36,7 +36,7 @@ namespace LogCapacity.Tests
                 entry.BoxedValue = entry.DefaultValue;
             }
             settings?.Invoke();
-            CustomComponent.bufferw = 0;
+            CustomComponent.stashCount = 0;
             World.Enter();
         }
 

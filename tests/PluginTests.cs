@@ -51,7 +51,7 @@ namespace LogCapacity.Tests
             Host.Lift(78, 4);
             World.Frames(1);
             Assert.Equal(2, Held);
-            Assert.Equal(2, CustomComponent.bufferw);
+            Assert.Equal(2, CustomComponent.stashCount);
 
             // Fully empty hands skip the delay: one is equipped in the next frame, then topped up.
             World.Drop();
@@ -60,7 +60,7 @@ namespace LogCapacity.Tests
             Assert.Equal(1, Held);
             World.Frames(1);
             Assert.Equal(2, Held);
-            Assert.Equal(0, CustomComponent.bufferw);
+            Assert.Equal(0, CustomComponent.stashCount);
 
             // Another item lifted before the re-equip is not topped up from the stash, which
             // comes back as its own item.
@@ -113,7 +113,7 @@ namespace LogCapacity.Tests
             World.Water(false);
             World.Frames(2);
             Assert.Equal(1, Held);
-            Assert.Equal(0, CustomComponent.bufferw);
+            Assert.Equal(0, CustomComponent.stashCount);
         }
 
         [Fact]
@@ -124,12 +124,12 @@ namespace LogCapacity.Tests
             World.Press(KeyCode.Keypad6);
             World.Frames(5);
             Assert.Equal(0, Held);
-            Assert.Equal(3, CustomComponent.bufferw);
+            Assert.Equal(3, CustomComponent.stashCount);
 
             World.Press(KeyCode.Keypad6);
             World.Frames(3);
             Assert.Equal(3, Held);
-            Assert.Equal(0, CustomComponent.bufferw);
+            Assert.Equal(0, CustomComponent.stashCount);
         }
 
         [Fact]
@@ -199,12 +199,12 @@ namespace LogCapacity.Tests
             Host.Lift(78, 1);
             World.Frames(1);
             Assert.Equal(1, Held);
-            Assert.Equal(2, CustomComponent.bufferw);
+            Assert.Equal(2, CustomComponent.stashCount);
 
             World.Drop();
             World.Frames(2);
             Assert.EndsWith("loghack on", World.Status());
-            Assert.Equal(1, CustomComponent.bufferw);
+            Assert.Equal(1, CustomComponent.stashCount);
 
             Host.Lift(78, 1);
             World.Frames(2);
