@@ -586,22 +586,22 @@ namespace LogCapacity
                 return;
             }
 
-            GameObject monitor = GameObject.Find("ToggleableHUD");
+            GameObject hud = GameObject.Find("ToggleableHUD");
             // Without ToggleableHUD nothing is created, and a later OnEnable tries again.
-            if (monitor == null)
+            if (hud == null)
             {
                 return;
             }
 
             CustomComponent.panel = new GameObject("LogCountUi");
-            CustomComponent.panel.transform.SetParent(monitor.transform);
+            CustomComponent.panel.transform.SetParent(hud.transform);
             CustomComponent.panel.transform.localPosition = new Vector3(0f, -460f, 0f);
 
-            GameObject logCount = new GameObject("LogCountText");
-            CustomComponent.LogText = logCount.AddComponent<TextMeshProUGUI>();
+            GameObject logCountText = new GameObject("LogCountText");
+            CustomComponent.LogText = logCountText.AddComponent<TextMeshProUGUI>();
             CustomComponent.LogText.SetText("LogCount");
             CustomComponent.LogText.fontSize = 36;
-            logCount.transform.SetParent(CustomComponent.panel.transform);
+            logCountText.transform.SetParent(CustomComponent.panel.transform);
             // The position is read only here, so config changes take effect only when the panel is
             // rebuilt.
             CustomComponent.LogText.rectTransform.localPosition = new Vector3(LogCapacity.UIPOSX.Value, LogCapacity.UIPOSY.Value, 0f);
